@@ -367,12 +367,12 @@ namespace Horologram
         private void loadThemeList()
         {
             // テーマ一覧を取得
-            String[] dirs = Directory.GetDirectories("theme\\");
+            String[] dirs = Directory.GetDirectories("theme/");
 
             menuThemes.DropDownItems.Clear();
             menuThemes.DropDownItems.Add(menuReload);
             menuThemes.DropDownItems.Add(new ToolStripSeparator());   // separator
-            // Each theme is a subdirectory of theme\ and its folder name is the theme name.
+            // Each theme is a subdirectory of theme/ and its folder name is the theme name.
             foreach (var dir in dirs)
             {
                 var name = System.IO.Path.GetFileName(dir);

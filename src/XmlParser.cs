@@ -135,27 +135,27 @@ namespace Horologram
             bool hasDialog = false;
             tempSpriteList = new List<Sprite>();
 
-            // Theme folders are resolved relative to the working directory under theme\.
-            themeDir = "theme\\" + themeName + "\\";
+            // Theme folders are resolved relative to the working directory under theme/.
+            themeDir = "theme/" + themeName + "/";
             string uri = themeDir + "config.xml";
 
-            // When the named theme has no config.xml, the first folder under theme\ that has one
+            // When the named theme has no config.xml, the first folder under theme/ that has one
             // is chosen and becomes the current theme.
             if (!File.Exists(uri))
             {
                 // theme/以下に入っているデータ名を取得する
-                string[] themeNames = Directory.GetDirectories("theme\\");
+                string[] themeNames = Directory.GetDirectories("theme/");
                 // If no folder qualifies, uri still points at the missing file and the Load below
                 // reports the error.
                 for (int i = 0; i < themeNames.Length; ++i)
                 {
                     string name = Path.GetFileName(themeNames[i]);
-                    Console.WriteLine("theme\\" + name + "\\config.xml");
-                    if (File.Exists("theme\\" + name + "\\config.xml")) // もしあったら現在のスキンに設定
+                    Console.WriteLine("theme/" + name + "/config.xml");
+                    if (File.Exists("theme/" + name + "/config.xml")) // もしあったら現在のスキンに設定
                     {
                         ownerForm.currentTheme = name;
-                        uri = "theme\\" + name + "\\config.xml";
-                        themeDir = "theme\\" + name + "\\";
+                        uri = "theme/" + name + "/config.xml";
+                        themeDir = "theme/" + name + "/";
                         break;
                     }
                 }
@@ -205,14 +205,14 @@ namespace Horologram
 
             try
             {
-                Image icoImg = Image.FromFile(themeDir + "images\\" + iconUri);
+                Image icoImg = Image.FromFile(themeDir + "images/" + iconUri);
                 // GetHicon creates an unmanaged icon handle that Icon.FromHandle does not take
                 // ownership of.
                 ownerForm.notifyIcon1.Icon = System.Drawing.Icon.FromHandle(((Bitmap)icoImg).GetHicon());
             }
             catch (Exception)
             {
-                MessageBox.Show("アイコンファイルの読み込みに失敗しました。\n" + themeDir + "images\\" + iconUri, "Error");
+                MessageBox.Show("アイコンファイルの読み込みに失敗しました。\n" + themeDir + "images/" + iconUri, "Error");
                 Application.Exit();
             }
 
@@ -307,7 +307,7 @@ namespace Horologram
                     case "image":
                         // Unlike the item images, a missing dialog image is not caught here and
                         // throws out of loadTheme.
-                        Image dialogImg = Image.FromFile(themeDir + "images\\" + elem.InnerText);
+                        Image dialogImg = Image.FromFile(themeDir + "images/" + elem.InnerText);
                         ownerForm.mDialog.setBackgroundImage(dialogImg);
                         break;
                     case "textarea":
@@ -427,23 +427,23 @@ namespace Horologram
                         break;
                     case "image":
                         try {
-                            Image img = Image.FromFile(themeDir + "images\\" + elem.InnerText);
+                            Image img = Image.FromFile(themeDir + "images/" + elem.InnerText);
                             sprite.setImage(img);
                         }
                         catch (Exception) {
-                            MessageBox.Show("画像ファイルが見つかりません。\n" + themeDir + "images\\" + elem.InnerText, "Error");
+                            MessageBox.Show("画像ファイルが見つかりません。\n" + themeDir + "images/" + elem.InnerText, "Error");
                             Application.Exit();
                         }
                         break;
                     case "sound":
                         try
                         {
-                            SoundPlayer player = new SoundPlayer(themeDir + "sounds\\" + elem.InnerText);
+                            SoundPlayer player = new SoundPlayer(themeDir + "sounds/" + elem.InnerText);
                             sprite.setSound(player);
                         }
                         catch (Exception)
                         {
-                            MessageBox.Show("音声ファイルの読み込みに失敗しました。\n" + themeDir + "sounds\\" + elem.InnerText, "Error");
+                            MessageBox.Show("音声ファイルの読み込みに失敗しました。\n" + themeDir + "sounds/" + elem.InnerText, "Error");
                             Application.Exit();
                         }
                         break;
@@ -540,14 +540,14 @@ namespace Horologram
                         foreach (XmlElement imgElem in imgElemList)
                         {
                             try {
-                                Image img = Image.FromFile(themeDir + "images\\" + imgElem.InnerText);
+                                Image img = Image.FromFile(themeDir + "images/" + imgElem.InnerText);
                                 string imgRel = imgElem.GetAttribute("rel");
                                 // Dictionary.Add throws on a duplicate rel, and that exception is
                                 // caught and reported as a missing image.
                                 sprite.imageSet.Add(imgRel, img);
                             }
                             catch (Exception) {
-                                MessageBox.Show("画像ファイルが見つかりません。\n" + themeDir + "images\\" + imgElem.InnerText, "Error");
+                                MessageBox.Show("画像ファイルが見つかりません。\n" + themeDir + "images/" + imgElem.InnerText, "Error");
                                 Application.Exit();
                             }
                         }
@@ -649,12 +649,12 @@ namespace Horologram
                             if (imgCache.ContainsKey(item.InnerText)) {
                                 img = imgCache[item.InnerText];
                             } else {
-                                img = Image.FromFile(themeDir + "images\\" + item.InnerText);
+                                img = Image.FromFile(themeDir + "images/" + item.InnerText);
                             }
                             ev.setImage(img);
                         }
                         catch (Exception) {
-                            MessageBox.Show("画像ファイルが見つかりません。\n" + themeDir + "images\\" + item.InnerText, "Error");
+                            MessageBox.Show("画像ファイルが見つかりません。\n" + themeDir + "images/" + item.InnerText, "Error");
                             Application.Exit();
                         }
                         // A frame is added even when its image failed to load, so frame counts
