@@ -445,6 +445,8 @@ namespace Horologram
             xmlParser.saveConfig();
 
             Microsoft.Win32.SystemEvents.SessionEnding -= new SessionEndingEventHandler(this.SystemEvents_SessionEnding);
+            // Application.Exit は FormClosing を発生させるので、ここに戻ってこないよう外す
+            FormClosing -= new FormClosingEventHandler(this.Form1_Closing);
             this.notifyIcon1.Visible = false;
             Application.Exit();
         }
