@@ -393,7 +393,7 @@ namespace Horologram {
             this.format = f;
         }
 
-        public string getSuffix(int num)
+        public static string getSuffix(int num)
         {
             string suffix = "";
             // 11, 12 and 13 take "th"; 21 gives "st", 22 "nd", 23 "rd".

@@ -489,7 +489,7 @@ namespace Horologram
 				funcValue = now.Day.ToString();
 			}
 			else if(type == "suffix"){
-				funcValue = now.Day.ToString() + getSuffix(now.Day);
+				funcValue = now.Day.ToString() + DigitItem.getSuffix(now.Day);
 			}
 			else if(type == "week"){
 				funcValue = (lang != "") ? getWeekName((int)now.DayOfWeek, lang) : ((int)now.DayOfWeek).ToString();
@@ -521,6 +521,22 @@ namespace Horologram
 
 		private string getAmPm(int hour, string lang = "en"){
 			string str = "";
+			bool am = hour < 12;
+			switch(lang){
+
+				case "en": 
+					str = am ? "AM" : "PM";
+					break;
+				case "en-abbr": 
+					str = am ? "a.m." : "p.m.";
+					break;
+				case "ja": 
+					str = am ? "午前" : "午後";
+					break;
+				default:
+					str = am ? "a.m." : "p.m.";
+					break;
+			}
 			return str;
 		}
 

@@ -11,7 +11,7 @@ namespace Horologram
 	/// <summary>
 	/// One drawable or playable element; type picks what draw does each frame.
 	/// </summary>
-	public class Sprite
+	public class Sprite : IComparable<Sprite>
 	{
 
 		public Form1 ownerForm;
@@ -114,6 +114,11 @@ namespace Horologram
 			if(value == -1 || value == 1){
 				this.direction = value;
 			}
+		}
+
+		// z-index の小さい順に並べる
+		public int CompareTo(Sprite other){
+			return this.zIndex.CompareTo(other.zIndex);
 		}
 
 

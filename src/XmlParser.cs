@@ -711,6 +711,9 @@ namespace Horologram
                     case "day":
                         eventSchedule.dayCond = elem.InnerText;
                         break;
+                    case "week":
+                        eventSchedule.weekCond = elem.InnerText;
+                        break;
                     case "hour":
                         eventSchedule.hourCond = elem.InnerText;
                         break;
