@@ -109,7 +109,6 @@ int UpdateLayeredWindow(void *hwnd, void *hdcDst, POINT *pptDst, SIZE *psize, vo
 
     pthread_mutex_lock(&lock);
     if (display == NULL) {
-        XInitThreads();
         display = XOpenDisplay(NULL);
         if (display != NULL) previousHandler = XSetErrorHandler(onXError);
     }
