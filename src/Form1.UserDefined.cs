@@ -291,6 +291,8 @@ namespace Horologram
             mainWorker.WorkerSupportsCancellation = true;
             // Rendering runs on a background worker; every window update is marshalled back
             // through SetLayeredWindowDelegate.
+            // ハンドルがないと InvokeRequired が false になり描画スレッドでウィンドウが作られるので、先に作っておく
+            CreateHandle();
             mainWorker.RunWorkerAsync();
         }
 
@@ -328,11 +330,19 @@ namespace Horologram
 
                 g.Clear(Color.Transparent);
                 g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.High;
-                foreach (var sprite in spriteList)
+                // テーマの読み込み中に一覧が書き換わっても止まらないよう、写しを描く
+                Sprite[] sprites;
+                EventSchedule[] events;
+                lock (eventList)
+                {
+                    sprites = spriteList.ToArray();
+                    events = eventList.ToArray();
+                }
+                foreach (var sprite in sprites)
                 {
                     sprite.draw(g);
                 }
-                foreach (var ev in eventList)
+                foreach (var ev in events)
                 {
                     ev.doAction();
                 }
@@ -392,10 +402,14 @@ namespace Horologram
         private void loadTheme()
         {
             // Old sprites and events are dropped before parsing, so the new theme starts empty.
-            spriteList.Clear();
-            eventList.Clear();
-            mDialog.hideGradually();
-            xmlParser.loadTheme(currentTheme);
+            // 描画スレッドが一覧の写しを取るときと重ならないようにする
+            lock (eventList)
+            {
+                spriteList.Clear();
+                eventList.Clear();
+                mDialog.hideGradually();
+                xmlParser.loadTheme(currentTheme);
+            }
             loadThemeList();
 
             this.notifyIcon1.Visible = true;
