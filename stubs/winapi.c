@@ -98,6 +98,9 @@ int UpdateLayeredWindow(void *hwnd, void *hdcDst, POINT *pptDst, SIZE *psize, vo
     unsigned int width, height;
     unsigned int alpha = pblend ? pblend->SourceConstantAlpha : 255;
     XImage *image;
+    XWindowAttributes attributes;
+    Window root, parent, *children;
+    unsigned int count;
     GC gc;
     int x, y, ok = 0;
 
@@ -125,8 +128,24 @@ int UpdateLayeredWindow(void *hwnd, void *hdcDst, POINT *pptDst, SIZE *psize, vo
                     XPutPixel(image, x, y, ((p[2] * a / 255) << 16) | ((p[1] * a / 255) << 8) | (p[0] * a / 255));
                 }
             }
+            /* Mono keeps a form at least its minimum window size, in a frame window around the
+               handle: what lies outside the bitmap shows as its transparent pixels do, black. */
+            if (XQueryTree(display, (Window)(uintptr_t)hwnd, &root, &parent, &children, &count)) {
+                if (children) XFree(children);
+                if (parent != root) {
+                    XSetWindowBackground(display, parent, BlackPixel(display, DefaultScreen(display)));
+                    XClearWindow(display, parent);
+                }
+            }
             gc = XCreateGC(display, (Window)(uintptr_t)hwnd, 0, NULL);
             XPutImage(display, (Window)(uintptr_t)hwnd, gc, image, 0, 0, 0, 0, rect.Width, rect.Height);
+            if (XGetWindowAttributes(display, (Window)(uintptr_t)hwnd, &attributes)) {
+                XSetForeground(display, gc, BlackPixel(display, DefaultScreen(display)));
+                if (attributes.width > rect.Width)
+                    XFillRectangle(display, (Window)(uintptr_t)hwnd, gc, rect.Width, 0, attributes.width - rect.Width, attributes.height);
+                if (attributes.height > rect.Height)
+                    XFillRectangle(display, (Window)(uintptr_t)hwnd, gc, 0, rect.Height, rect.Width, attributes.height - rect.Height);
+            }
             XFreeGC(display, gc);
             XSync(display, False);
             XDestroyImage(image);
