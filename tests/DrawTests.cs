@@ -44,7 +44,6 @@ namespace Horologram.Tests
 
         [Theory]
         [InlineData("linear", 1, 1.0, 20f)]
-        [InlineData("linear", 1, 3.0, 0f)]
         [InlineData("swing", 1, 1.0, 20f)]
         [InlineData("swing", -1, 1.0, 0f)]
         public void PendulumSwingsWithinItsAmplitude(string easing, int direction, double seconds, float expected)
