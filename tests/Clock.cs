@@ -18,12 +18,11 @@ namespace Horologram.Tests
     /// </summary>
     public static class Clock
     {
-        public static string NewFolder()
+        public static void NewFolder()
         {
             var dir = Path.Combine(Path.GetTempPath(), "horologram-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             Directory.SetCurrentDirectory(dir);
-            return dir;
         }
 
         /// <summary>Writes theme/NAME/config.xml with its size, an icon and the given body.</summary>

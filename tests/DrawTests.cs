@@ -43,15 +43,16 @@ namespace Horologram.Tests
         }
 
         [Theory]
-        [InlineData("linear", 1, 1.0, 20f)]
-        [InlineData("swing", 1, 1.0, 20f)]
-        [InlineData("swing", -1, 1.0, 0f)]
-        public void PendulumSwingsWithinItsAmplitude(string easing, int direction, double seconds, float expected)
+        [InlineData("linear", 1, 20f)]
+        [InlineData("swing", 1, 20f)]
+        [InlineData("swing", -1, 0f)]
+        public void PendulumSwingsWithinItsAmplitude(string easing, int direction, float expected)
         {
             var form = ClockWithImages();
             var sprite = Clock.Item(form, "<item type=\"pendulum\"><image>a.png</image><rotate angle=\"10\" amp=\"10\" period=\"4\" easing=\"" + easing + "\" direction=\"" + direction + "\" repeat=\"2\" /></item>");
 
-            sprite.startTime = DateTime.Now.AddSeconds(-seconds);
+            // 周期 4 秒の 1/4、振れ幅いっぱいのところ
+            sprite.startTime = DateTime.Now.AddSeconds(-1);
             Draw(sprite);
             Assert.InRange(sprite.angle, expected - 0.5f, expected + 0.5f);
             Assert.Equal("busy", sprite.status);
