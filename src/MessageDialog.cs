@@ -495,7 +495,7 @@ namespace Horologram
 				funcValue = (lang != "") ? getWeekName((int)now.DayOfWeek, lang) : ((int)now.DayOfWeek).ToString();
 			}
 			else if(type == "hour" || type == "hour_12"){
-				funcValue = now.ToString("h");
+				funcValue = now.ToString("%h");
 			}
 			else if(type == "hour_24"){
 				funcValue = now.ToString("HH");

@@ -24,9 +24,10 @@ namespace Horologram.Tests
                 " " + (int)now.DayOfWeek + " " + now.ToString("ddd", System.Globalization.CultureInfo.InvariantCulture) + ". " +
                 now.ToString("HH") + ":" + now.Minute + "|" + day + suffix, form.mDialog.message);
 
-            form.mDialog.setMessage("{:ampm[lang=en]} {:ampm[lang=en-abbr]} {:ampm[lang=ja]} {:ampm[lang=fr]} {:ampm[]}");
+            form.mDialog.setMessage("{:hour[]}|{:hour_12[]} {:ampm[lang=en]} {:ampm[lang=en-abbr]} {:ampm[lang=ja]} {:ampm[lang=fr]} {:ampm[]}");
             var am = now.Hour < 12;
-            Assert.Equal(am ? "AM a.m. 午前 a.m. a.m." : "PM p.m. 午後 p.m. p.m.", form.mDialog.message);
+            var hour = now.Hour % 12 == 0 ? 12 : now.Hour % 12;
+            Assert.Equal(hour + "|" + hour + " " + (am ? "AM a.m. 午前 a.m. a.m." : "PM p.m. 午後 p.m. p.m."), form.mDialog.message);
             Clock.Stop(form);
         }
 
