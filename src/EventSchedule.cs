@@ -23,6 +23,9 @@ namespace Horologram
 		public String secondCond = "*";
 
 		EventTask currentTask = new EventTask();
+		// One generator for the lot and the task choice: two Randoms made in the same tick share
+		// a seed, and the choice would then only ever fall on low-index tasks.
+		static Random random = new Random();
 
 
 		public EventSchedule(Form1 owner){
@@ -44,8 +47,8 @@ namespace Horologram
 				if(this.checkSchedule()){
 					// Remembers the second of this start so checkSchedule does not fire again
 					// within it.
-					currentCond = DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss");
-					Random pr = new Random();
+					currentCond = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+					Random pr = random;
 					// taskList must hold at least one task.
 					int randIndex = pr.Next(this.taskList.Count);
 					EventTask task = this.taskList[randIndex];
@@ -65,7 +68,7 @@ namespace Horologram
 		public bool checkSchedule(){
 			DateTime now = DateTime.Now;
 
-			return now.ToString("yyyy-MM-dd hh:mm:ss") != currentCond
+			return now.ToString("yyyy-MM-dd HH:mm:ss") != currentCond
 			&& checkCond(this.yearCond,now.Year)
 			&& checkCond(this.monthCond,now.Month)
 			&& checkCond(this.dayCond,now.Day)
@@ -191,7 +194,7 @@ namespace Horologram
 		}
 
 		private bool drawLot(){
-			Random prob = new Random();
+			Random prob = random;
 
 			// A prob of 1.0 always fires, since NextDouble is always below 1; a prob of 0 never
 			// fires.

@@ -42,6 +42,9 @@ namespace Horologram.Tests
             var items = schedule.taskList.Select(t => t.itemList[0]).ToList();
 
             Assert.True(Clock.PumpUntil(() => schedule.currentCond != ""));
+            // The second it fired is kept on the 24-hour clock, so 13:00:00 is not taken for 01:00:00.
+            var fired = DateTime.ParseExact(schedule.currentCond, "yyyy-MM-dd HH:mm:ss", null);
+            Assert.InRange((DateTime.Now - fired).TotalSeconds, 0, 3);
             Clock.Pump(100);
             Assert.Equal(1, items.Count(s => s.status == "busy"));
             Clock.Stop(form);
