@@ -207,6 +207,7 @@ namespace Horologram
 		/// </summary>
 		public void drawMessage()
 		{
+			if(this.baloonBmp != null) this.baloonBmp.Dispose();
 			this.baloonBmp = new Bitmap(dialogWidth,dialogHeight);
 
 			Graphics g = Graphics.FromImage(baloonBmp);
@@ -222,6 +223,7 @@ namespace Horologram
 			// Pushes the new bitmap at the current dialogAlpha. That is 0 when hidden, so nothing
 			// shows until the fade starts.
 			SetLayeredWindowDelegate(baloonBmp);
+			font.Dispose();
 			g.Dispose();
 		}
 
@@ -238,6 +240,9 @@ namespace Horologram
 		{
 			if(status == "hide")
 			{
+				// "busy" keeps a second call and message sprites from starting another show
+				// before the fade worker runs.
+				this.status = "busy";
 				drawMessage();
 
 				showGradually();
@@ -250,13 +255,12 @@ namespace Horologram
 
 		private void workerShow_DoWork(object sender,DoWorkEventArgs e){
 			
-					// Runs on a pool thread. "busy" keeps showMessage and message sprites from
-					// starting another show.
-					this.status = "busy";
+					// Runs on a pool thread, with status already "busy". A click on the balloon
+					// sets it to "hide", which stops the fade-in.
 
 					// From 0, 51 steps of 5 reach 255. The clamp keeps the value in byte range,
 					// since the cast in SetLayeredWindow would wrap 260 to 4.
-					while (dialogAlpha < 255)
+					while (dialogAlpha < 255 && status == "busy")
 					{
 						dialogAlpha += 5;
 						if(dialogAlpha > 255) dialogAlpha = 255;
@@ -264,7 +268,7 @@ namespace Horologram
 
 						SetLayeredWindowDelegate(baloonBmp);
 					}
-					this.status = "show";
+					if(status == "busy") this.status = "show";
 		}
 
 		private void workerHide_DoWork(object sender,DoWorkEventArgs e){
