@@ -387,13 +387,14 @@ namespace Horologram
   		}
 
   		/// <summary>
-  		/// PlaySync blocks, so it runs on a pool thread. Status stays "busy" until the sound ends.
+  		/// PlaySync blocks, so it runs on a pool thread. Status is "busy" from this call, before the
+  		/// worker starts, until the sound ends.
   		/// </summary>
   		private void playSound(){
 
   			BackgroundWorker worker = new BackgroundWorker();
+  			status = "busy";
   			worker.DoWork += new DoWorkEventHandler(delegate(object o, DoWorkEventArgs ea){
-  				status = "busy";
   				this.sound.PlaySync();
   				status = "idle";
   				this.repeatCount++;
