@@ -124,7 +124,8 @@ namespace Horologram
 					if(startStr != "*"){
 						int remainder = Int32.Parse(startStr) % target;
 						
-						if(remainder == (value % target)){
+						// As in cron, "30/15" starts at 30: 0 and 15 do not match.
+						if(remainder == (value % target) && value >= Int32.Parse(startStr)){
 							results.Add(true);	
 							
 						}else{
