@@ -129,11 +129,10 @@ namespace Horologram
             {
                 try{ 
                 var d = new SetLayeredWindowCallback(SetLayeredWindowDelegate);
-                // Invoke can fail once the form is closing; the frame is dropped and the loop
-                // tries again on the next frame.
+                // Invoke can fail once the form is closing; the frame is dropped, its bitmap is
+                // still freed below, and the loop tries again on the next frame.
                 Invoke(d, new object[] { bitmap });
                 }catch(Exception e) {
-                    return;
                 }
             }
             else
