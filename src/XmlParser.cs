@@ -209,6 +209,8 @@ namespace Horologram
                 // GetHicon creates an unmanaged icon handle that Icon.FromHandle does not take
                 // ownership of.
                 ownerForm.notifyIcon1.Icon = System.Drawing.Icon.FromHandle(((Bitmap)icoImg).GetHicon());
+                // アイコンは別のハンドルに写したので、画像ファイルを放す
+                icoImg.Dispose();
             }
             catch (Exception)
             {
