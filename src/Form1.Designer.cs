@@ -4,7 +4,6 @@ using Microsoft.Win32;
 using System.ComponentModel;
 using System.Media;
 using System.Drawing;
-using Horologram;
 namespace Horologram
 {
     partial class Form1

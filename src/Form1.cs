@@ -8,7 +8,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Drawing;
 using System.Drawing.Imaging;
-using Horologram;
 
 namespace Horologram
 {
@@ -86,7 +85,7 @@ namespace Horologram
                 var srcLoc = new Point(0, 0);
                 // Per-pixel alpha (ULW_ALPHA with AC_SRC_ALPHA) is what makes the window
                 // see-through; the colour key argument is unused, so it is zero.
-                int ret = UpdateLayeredWindow(Handle, screenDc, ref topLoc, ref bitMapSize, memDc,
+                UpdateLayeredWindow(Handle, screenDc, ref topLoc, ref bitMapSize, memDc,
                     ref srcLoc, 0, ref blend, ULW_ALPHA);
             }
             finally
@@ -111,8 +110,8 @@ namespace Horologram
         {
             // Output size is the canvas size times scale, rounded; at scale 0.25 a 200x150 canvas
             // becomes 50x38 (37.5 rounds to the even 38).
-            var bc_width = (int)Math.Round((double)canvasWidth * scale);
-            var bc_height = (int)Math.Round((double)canvasHeight * scale);
+            var bc_width = (int)Math.Round(canvasWidth * scale);
+            var bc_height = (int)Math.Round(canvasHeight * scale);
 
             // A zero dimension would make the Bitmap constructor throw, so nothing is drawn.
             if (bc_width == 0 || bc_height == 0) return;
@@ -132,7 +131,7 @@ namespace Horologram
                 // Invoke can fail once the form is closing; the frame is dropped, its bitmap is
                 // still freed below, and the loop tries again on the next frame.
                 Invoke(d, new object[] { bitmap });
-                }catch(Exception e) {
+                }catch(Exception) {
                 }
             }
             else
@@ -217,8 +216,8 @@ namespace Horologram
                 // closure keeps its own scale.
                 var item = new ToolStripMenuItem(v.ToString() + "%");
                 item.CheckOnClick = false;
-                var value = (double)v / 100.0;
-                item.Click += (param0, param1) =>
+                var value = v / 100.0;
+                item.Click += (sender, e) =>
                 {
                     scale = value;
                     // The menu is rebuilt after a change so only the chosen scale shows a check
@@ -268,7 +267,6 @@ namespace Horologram
             if (this.themeSelectable) this.iconContextMenu.Items.Add(this.menuThemes);
             this.iconContextMenu.Items.Add(this.menuScale);
             this.iconContextMenu.Items.Add(this.menuTopMost);
-            this.iconContextMenu.Items.Add(this.menuTopMost);
             this.iconContextMenu.Items.Add(this.menuSound);
             this.iconContextMenu.Items.Add(this.menuDialog);
             this.iconContextMenu.Items.Add(new ToolStripSeparator());// separater
@@ -280,7 +278,7 @@ namespace Horologram
             this.notifyIcon1.ContextMenuStrip = iconContextMenu;
             this.notifyIcon1.DoubleClick += notifyicon1_DoubleClick;
 
-            this.Move += (param0, param1) =>
+            this.Move += (sender, e) =>
             {
                 adjustMessageDialogLocation();
             };
@@ -312,10 +310,9 @@ namespace Horologram
             {
                 // Target time of this frame within the current one-second window, at 30 frames per
                 // second; frame 3 is due at 99 ms.
-                var controlTiming = (int)(frameCounter * 33.333332f);
+                var controlTiming = (int)(frameCounter * period);
                 var now = DateTime.Now;
                 second = now.Second;
-                int miliSecond = now.Millisecond;
 
                 var currentTick = Environment.TickCount;
                 var deltaTick = currentTick - startTick;
@@ -387,7 +384,7 @@ namespace Horologram
                 var name = System.IO.Path.GetFileName(dir);
                 var item = new ToolStripMenuItem(name);
                 menuThemes.DropDownItems.Add(item);
-                item.Click  += (param0, param1) =>
+                item.Click  += (sender, e) =>
                 {
                     // The directory name is captured per iteration so each menu item loads its own
                     // theme.
@@ -547,21 +544,21 @@ namespace Horologram
                     // The dialog sits spacing pixels outside the chosen side of the scaled clock,
                     // centred along that side; unknown sides leave it where it is.
                     mDialog.Top = Top - mDialog.dialogHeight - mDialog.spacing;
-                    mDialog.Left = Left + (int)Math.Round((double)((double)canvasWidth * scale - (double)mDialog.dialogWidth) / 2.0);
+                    mDialog.Left = Left + (int)Math.Round((canvasWidth * scale - mDialog.dialogWidth) / 2.0);
                     break;
 
                 case "right":
-                    mDialog.Top = Top + (int)Math.Round((double)((double)canvasHeight * scale - (double)mDialog.dialogHeight) / 2.0);
-                    mDialog.Left = Left + (int)Math.Round((double)canvasWidth * scale) + mDialog.spacing;
+                    mDialog.Top = Top + (int)Math.Round((canvasHeight * scale - mDialog.dialogHeight) / 2.0);
+                    mDialog.Left = Left + (int)Math.Round(canvasWidth * scale) + mDialog.spacing;
                     break;
 
                 case "bottom":
-                    mDialog.Top = Top + (int)Math.Round((double)canvasHeight * scale) + mDialog.spacing;
-                    mDialog.Left = Left + (int)Math.Round((double)((double)canvasWidth * scale - (double)mDialog.dialogWidth) / 2.0);
+                    mDialog.Top = Top + (int)Math.Round(canvasHeight * scale) + mDialog.spacing;
+                    mDialog.Left = Left + (int)Math.Round((canvasWidth * scale - mDialog.dialogWidth) / 2.0);
                     break;
 
                 case "left":
-                    mDialog.Top = Top + (int)Math.Round((double)((double)canvasHeight * scale - (double)mDialog.dialogHeight) / 2.0);
+                    mDialog.Top = Top + (int)Math.Round((canvasHeight * scale - mDialog.dialogHeight) / 2.0);
                     mDialog.Left = Left - mDialog.dialogWidth - mDialog.spacing;
                     break;
 
