@@ -48,9 +48,8 @@ namespace Horologram
 					// Remembers the second of this start so checkSchedule does not fire again
 					// within it.
 					currentCond = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-					Random pr = random;
 					// taskList must hold at least one task.
-					int randIndex = pr.Next(this.taskList.Count);
+					int randIndex = random.Next(this.taskList.Count);
 					EventTask task = this.taskList[randIndex];
 
 					this.currentTask = task;
@@ -195,11 +194,9 @@ namespace Horologram
 		}
 
 		private bool drawLot(){
-			Random prob = random;
-
 			// A prob of 1.0 always fires, since NextDouble is always below 1; a prob of 0 never
 			// fires.
-			return prob.NextDouble() < this.prob;
+			return random.NextDouble() < this.prob;
 		}
 
 		
