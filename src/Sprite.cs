@@ -176,7 +176,7 @@ namespace Horologram
 					break;
 				case "sound":
 					// Skips while a previous play is still running, so plays never overlap.
-					if(sound == null || !ownerForm.soundEnabled || !(this.status != "busy")) break;
+					if(sound == null || !ownerForm.soundEnabled || this.status == "busy") break;
 					this.playSound();
 					break;
 				case "message":
@@ -205,7 +205,7 @@ namespace Horologram
 			// Rotates about the axis point: move it to the origin, rotate, move it back. The .5
 			// offsets center on the pixel, and Append keeps this order.
 			g.TranslateTransform(-axisX - .5f, -axisY - .5f);
-			g.RotateTransform((float)angle, MatrixOrder.Append);
+			g.RotateTransform(angle, MatrixOrder.Append);
 			g.TranslateTransform(axisX + .5f, axisY + .5f, MatrixOrder.Append);
 			
 		}
@@ -254,7 +254,7 @@ namespace Horologram
 			this.rotateGraphics(g,this.angle);
 
             //画像の描画位置
-			g.TranslateTransform((float)this.x - (float)this.axisX,(float)this.y - (float) this.axisY,MatrixOrder.Append);
+			g.TranslateTransform(this.x - this.axisX,this.y - this.axisY,MatrixOrder.Append);
 			if(!(this.status == "stop" && this.removeOnComplete)){
 				// Right angles need no resampling, and nearest-neighbor keeps edges sharp. The
 				// mode is reset for later drawing on the same Graphics.
@@ -320,15 +320,12 @@ namespace Horologram
 		}
 
 		public void frameSequenceMotion(){
-			TimeSpan elapsedTimeSpan = (DateTime.Now - this.startTime);
-    		double elapsedTime = elapsedTimeSpan.TotalMilliseconds;
+    		double elapsedTime = (DateTime.Now - this.startTime).TotalMilliseconds;
 
     		double index   = elapsedTime / (1000.0 / this.fps);
 
 			// Counts completed loops: 25 frames elapsed over a 10-frame sequence count 2.
-			long newRepeatCount = (long)(Math.Floor(index / this.frameSequence.Count));
-
-			this.repeatCount = newRepeatCount;
+			this.repeatCount = (long)Math.Floor(index / this.frameSequence.Count);
 			if(this.repeat > 0 && this.repeatCount >= this.repeat){
 				this.status = "stop";
 				// On stop the image is cleared, or it stays at the last frame shown.
