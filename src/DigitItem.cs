@@ -157,12 +157,12 @@ namespace Horologram {
         // 月
         private void drawMonth(Graphics g)
         {
-            var mounth = DateTime.Now.Month;
+            var month = DateTime.Now.Month;
 
             if (format.Contains("month-name"))
             {
                 var monthName = "";
-                switch (mounth)
+                switch (month)
                 {
                     case 1:
                         monthName = "jan";
@@ -205,13 +205,13 @@ namespace Horologram {
             }
             else if (format.Contains("zero-suppress"))
             {
-                var keys = mounth.ToString().ToCharArray().Select(c => c.ToString()).ToList();
+                var keys = month.ToString().ToCharArray().Select(c => c.ToString()).ToList();
                 drawString(g, keys);
             }
             else
             {
                 // Without "zero-suppress" the value is padded to two digits, so March is "0","3".
-                var keys = mounth.ToString("D2").ToCharArray().Select(c => c.ToString()).ToList();
+                var keys = month.ToString("D2").ToCharArray().Select(c => c.ToString()).ToList();
                 drawString(g, keys);
             }
         }

@@ -37,7 +37,7 @@ namespace Horologram
 		void MessageDialog_Click(object sender, EventArgs e)
 		{
 			dialogAlpha = 0;
-			SetLayeredWindowDelegate(baloonBmp);
+			SetLayeredWindowDelegate(balloonBmp);
 			status = "hide";
 		}
 
@@ -49,7 +49,7 @@ namespace Horologram
 		public int relX;
 		public int relY;
 
-		Bitmap baloonBmp;
+		Bitmap balloonBmp;
 		Image background;
 		Rectangle textRect = new Rectangle();
 		SolidBrush textBrush = new SolidBrush(Color.FromArgb(0x33,0x33,0x33));
@@ -207,10 +207,10 @@ namespace Horologram
 		/// </summary>
 		public void drawMessage()
 		{
-			if(this.baloonBmp != null) this.baloonBmp.Dispose();
-			this.baloonBmp = new Bitmap(dialogWidth,dialogHeight);
+			if(this.balloonBmp != null) this.balloonBmp.Dispose();
+			this.balloonBmp = new Bitmap(dialogWidth,dialogHeight);
 
-			Graphics g = Graphics.FromImage(baloonBmp);
+			Graphics g = Graphics.FromImage(balloonBmp);
 
 			g.Clear(Color.Transparent);
 			g.DrawImage(background,0,0,background.Width,background.Height);
@@ -222,7 +222,7 @@ namespace Horologram
 
 			// Pushes the new bitmap at the current dialogAlpha. That is 0 when hidden, so nothing
 			// shows until the fade starts.
-			SetLayeredWindowDelegate(baloonBmp);
+			SetLayeredWindowDelegate(balloonBmp);
 			font.Dispose();
 			g.Dispose();
 		}
@@ -266,7 +266,7 @@ namespace Horologram
 						if(dialogAlpha > 255) dialogAlpha = 255;
 						Thread.Sleep(1);
 
-						SetLayeredWindowDelegate(baloonBmp);
+						SetLayeredWindowDelegate(balloonBmp);
 					}
 					if(status == "busy") this.status = "show";
 		}
@@ -289,7 +289,7 @@ namespace Horologram
 					Thread.Sleep(1);
 					
 
-					SetLayeredWindowDelegate(baloonBmp);
+					SetLayeredWindowDelegate(balloonBmp);
 				}
 				this.status = "hide";
 					
@@ -378,7 +378,7 @@ namespace Horologram
 					blend.BlendFlags = 0;
 					// Multiplies the per-pixel alpha: 0 hides the balloon, and 255 shows the
 					// bitmap's own alpha.
-					blend.SourceConstantAlpha = (byte)(this.dialogAlpha); //透明化（0-255）
+					blend.SourceConstantAlpha = (byte)this.dialogAlpha; //透明化（0-255）
 					blend.AlphaFormat = AC_SRC_ALPHA;
 
 					// The window is placed at its current Left and Top on every update.
