@@ -258,7 +258,6 @@ namespace Horologram
             // 表示順 z-index でソートする
             tempSpriteList = sortSprites(tempSpriteList);
             // Sorted by ascending z-index so lower values are drawn first.
-            ownerForm.spriteList = null;
             ownerForm.spriteList = tempSpriteList;
 
             if (hasDialog)
@@ -581,7 +580,7 @@ namespace Horologram
             string blinkStr = elem.GetAttribute("blink");
             // An absent blink attribute means no blinking; a value other than true or false makes
             // bool.Parse throw.
-            digitItem.blink = (blinkStr != "" && bool.Parse(blinkStr)) ? true : false;
+            digitItem.blink = blinkStr != "" && bool.Parse(blinkStr);
 
             XmlNodeList childList = elem.ChildNodes;
             foreach (XmlElement childElem in childList)
@@ -760,8 +759,7 @@ namespace Horologram
         /// </summary>
         public List<Sprite> sortSprites(List<Sprite> list)
         {
-            var a = from val in list orderby val.zIndex ascending select val;
-            return a.ToList();
+            return (from val in list orderby val.zIndex ascending select val).ToList();
         }
    }
 }
